@@ -1,0 +1,102 @@
+using System;
+
+using System.IO;
+
+namespace nuitrack
+{
+	/// @cond NODOC
+	class IssuesDataDecompressor
+	{
+		enum IssueId {
+			FRAME_BORDER_ISSUE = 0, /// are objects outside the frame or not
+			OCCLUSION_ISSUE = 1   /// are objects closed or not
+		}
+		
+		public IssuesDataDecompressor()
+		{
+
+		}
+
+		public void Decompress(ref byte[] bytes, out WirelessIssuesData data, out UInt64 timeStamp)
+		{
+			//Initialize null
+			data = null;
+			timeStamp = 0;
+
+			//If input array is empty then break
+			if (bytes.Length == 0)
+			{
+				return;
+			}
+
+			WirelessIssuesData issuesData = new WirelessIssuesData();
+
+			int globalIssueCount;
+			int userIssueCount;
+
+			using (MemoryStream memoryStream = new MemoryStream(bytes))
+			using (CompressedReader reader = new CompressedReader(memoryStream))
+			{
+				// Read TimeStamp
+				timeStamp = reader.ReadUInt64();
+
+				// Read Global Issues
+				{
+					// Read count Global Issues
+					globalIssueCount = reader.ReadByte();
+
+					for (int iterator = 0; iterator < globalIssueCount; iterator++)
+					{
+						// Read issue id
+						int global_issueId = reader.ReadByte();
+						IssueId issue_id = (IssueId)global_issueId;
+					}
+				
+				}// !Read Global Issues
+
+				// Read User Issues
+				{
+					// Read count user issues
+					userIssueCount = reader.ReadByte();
+
+					for (int iterator = 0; iterator < userIssueCount; iterator++)
+					{
+						//Read user id
+						int user_id = reader.ReadByte();
+
+						//Read issue id
+						int user_issueId = reader.ReadByte();
+						IssueId issue_id = (IssueId)user_issueId;
+
+						// Read IssueType
+						if (issue_id == IssueId.FRAME_BORDER_ISSUE)
+						{
+							// if issue type is frame border then read frame border packed issue 
+							PackedFrameBorderIssue packedFrameBorderIssue = reader.ReadPackedFrameBorderIssue();
+
+							issues.FrameBorderIssue frameBorderIssue;
+							packedFrameBorderIssue.fillIssue(out frameBorderIssue);
+
+							//Write issue in data array
+							issuesData.AddUserIssue(frameBorderIssue, user_id);
+						}
+						else if (issue_id == IssueId.OCCLUSION_ISSUE)
+						{
+							// if issue type is occlusion then write empty occlusion issue 
+							issues.OcclusionIssue occlusionIssue = new issues.OcclusionIssue();
+
+							//Write occlusion issue in data array
+							issuesData.AddUserIssue(occlusionIssue, user_id);
+						}
+
+					}
+
+				}// !Read User Issues
+
+			}
+
+			data = issuesData;
+		}
+	}
+	/// @endcond
+}
