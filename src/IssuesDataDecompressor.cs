@@ -50,6 +50,16 @@ namespace nuitrack
 						// Read issue id
 						int global_issueId = reader.ReadByte();
 						IssueId issue_id = (IssueId)global_issueId;
+
+						if (issue_id == IssueId.FRAME_BORDER_ISSUE)
+						{
+							// a global frame border issue carries no flags
+							issuesData.AddIssue(new issues.FrameBorderIssue(false, false, false));
+						}
+						else if (issue_id == IssueId.OCCLUSION_ISSUE)
+						{
+							issuesData.AddIssue(new issues.OcclusionIssue());
+						}
 					}
 				
 				}// !Read Global Issues

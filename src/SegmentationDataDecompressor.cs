@@ -41,6 +41,8 @@ namespace nuitrack
 				Vector3 floorNormal;
 
 				packedFloor.fillFloor(out floor, out floorNormal);
+				data.Floor = floor;
+				data.FloorNormal = floorNormal;
 
 				// Read Users
 				count = reader.ReadByte();

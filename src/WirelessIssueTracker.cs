@@ -29,6 +29,7 @@ namespace nuitrack
 
 			//Read issues data from TCP stream
 			var thread = new Thread(new ThreadStart(updateThread));
+			thread.IsBackground = true;
 			thread.Start();
 		}
 

@@ -18,6 +18,7 @@ namespace nuitrack
 			((WirelessNuitrack)Nuitrack.impl).onUpdate+=nuitrackUpdate;
 			
 			Thread t=new Thread(updateThread);
+			t.IsBackground=true;
 
 			t.Start();
 		}
