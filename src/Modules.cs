@@ -49,6 +49,18 @@ namespace nuitrack
 		}
 	}
 
+	/// A module that tells of users coming and going.
+	public abstract class UserModule<T> : Module<T>
+	{
+		public event Action<int> OnNewUser;
+		public event Action<int> OnLostUser;
+
+		protected void SignalOnUser(bool isNew, int userID)
+		{
+			(isNew ? OnNewUser : OnLostUser)?.Invoke(userID);
+		}
+	}
+
 	public abstract class DepthSensor : Module<DepthFrame>
 	{
 		protected DepthFrame depthFrame;
@@ -65,37 +77,21 @@ namespace nuitrack
 		public abstract void SetMirror(bool mirror);
 	}
 
-	public abstract class UserTracker : Module<UserFrame>
+	public abstract class UserTracker : UserModule<UserFrame>
 	{
 		protected UserFrame userFrame;
 
-		public event Action<int> OnNewUser;
-		public event Action<int> OnLostUser;
-
 		public static UserTracker Create() { return Nuitrack.impl.CreateUserTracker(); }
-
-		protected void SignalOnUser(bool isNew, int userID)
-		{
-			(isNew ? OnNewUser : OnLostUser)?.Invoke(userID);
-		}
 
 		public virtual UserFrame GetUserFrame() { return userFrame; }
 		public abstract float GetProcessingTime();
 	}
 
-	public abstract class SkeletonTracker : Module<SkeletonData>
+	public abstract class SkeletonTracker : UserModule<SkeletonData>
 	{
 		protected SkeletonData skeletonData;
 
-		public event Action<int> OnNewUser;
-		public event Action<int> OnLostUser;
-
 		public static SkeletonTracker Create() { return Nuitrack.impl.CreateSkeletonTracker(); }
-
-		protected void SignalOnUser(bool isNew, int userID)
-		{
-			(isNew ? OnNewUser : OnLostUser)?.Invoke(userID);
-		}
 
 		public virtual SkeletonData GetSkeletons() { return skeletonData; }
 		public abstract void SetNumActiveUsers(int numUsers);

@@ -34,20 +34,22 @@ namespace nuitrack
 		public override IssueTracker CreateIssueTracker() { return new WirelessIssueTracker(); }
 	}
 
+	delegate void Decompress<T>(ref byte[] bytes, out T data, out UInt64 timeStamp);
+
 	/// Receives the length-prefixed frames of one port on a background thread, reconnecting when
-	/// the stream breaks, and hands the newest decompressed frame to its module on Update.
+	/// the stream breaks, and hands the newest decompressed frame and its timestamp to its module on Update.
 	class WirelessStream<T> where T : class
 	{
-		T buffer;
+		Tuple<T, UInt64> buffer;
 
-		public WirelessStream(Module module, int port, Func<byte[], T> decompress, Action<T> deliver)
+		public WirelessStream(Module module, int port, Decompress<T> decompress, Action<T, UInt64> deliver)
 		{
 			((WirelessNuitrack)Nuitrack.impl).onUpdate += timestamp =>
 			{
-				T data = Interlocked.Exchange(ref buffer, null);
-				if (data != null)
+				Tuple<T, UInt64> frame = Interlocked.Exchange(ref buffer, null);
+				if (frame != null)
 				{
-					deliver(data);
+					deliver(frame.Item1, frame.Item2);
 				}
 			};
 			Thread thread = new Thread(() => receive(module, port, decompress));
@@ -55,7 +57,7 @@ namespace nuitrack
 			thread.Start();
 		}
 
-		void receive(Module module, int port, Func<byte[], T> decompress)
+		void receive(Module module, int port, Decompress<T> decompress)
 		{
 			while (true)
 			{
@@ -72,7 +74,11 @@ namespace nuitrack
 							{
 								throw new InvalidDataException("Invalid frame length: " + length);
 							}
-							buffer = decompress(read(client, length));
+							byte[] bytes = read(client, length);
+							T data;
+							UInt64 timeStamp;
+							decompress(ref bytes, out data, out timeStamp);
+							buffer = Tuple.Create(data, timeStamp);
 							module.perfInfo = module.perf.Tick();
 						}
 					}
@@ -105,18 +111,13 @@ namespace nuitrack
 
 	class WirelessDepthSensor : DepthSensor
 	{
-		DepthDataDecompressor decompressor = new DepthDataDecompressor();
-
 		public WirelessDepthSensor()
 		{
-			new WirelessStream<DepthFrame>(this, 8041, bytes =>
+			new WirelessStream<DepthFrame>(this, 8041, new DepthDataDecompressor().Decompress, (frame, timestamp) =>
 			{
-				DepthFrame frame;
-				UInt64 timestamp;
-				decompressor.Decompress(ref bytes, out frame, out timestamp);
 				frame.Timestamp = timestamp;
-				return frame;
-			}, frame => SignalOnUpdate(depthFrame = frame));
+				SignalOnUpdate(depthFrame = frame);
+			});
 		}
 
 		public static string getRemote() { return ((WirelessNuitrack)Nuitrack.impl).remote; }
@@ -132,18 +133,13 @@ namespace nuitrack
 
 	class WirelessUserTracker : UserTracker
 	{
-		SegmentationDataDecompressor decompressor = new SegmentationDataDecompressor();
-
 		public WirelessUserTracker()
 		{
-			new WirelessStream<UserFrame>(this, 8043, bytes =>
+			new WirelessStream<UserFrame>(this, 8043, new SegmentationDataDecompressor().Decompress, (frame, timestamp) =>
 			{
-				UserFrame frame;
-				UInt64 timestamp;
-				decompressor.Decompress(ref bytes, out frame, out timestamp);
 				frame.Timestamp = timestamp;
-				return frame;
-			}, frame => SignalOnUpdate(userFrame = frame));
+				SignalOnUpdate(userFrame = frame);
+			});
 		}
 
 		public override float GetProcessingTime() { return 0; }
@@ -151,17 +147,9 @@ namespace nuitrack
 
 	class WirelessGestureRecognizer : GestureRecognizer
 	{
-		GestureDataDecompressor decompressor = new GestureDataDecompressor();
-
 		public WirelessGestureRecognizer()
 		{
-			new WirelessStream<GestureData>(this, 8047, bytes =>
-			{
-				GestureData data;
-				UInt64 timestamp;
-				decompressor.Decompress(ref bytes, out data, out timestamp);
-				return data;
-			}, SignalOnUpdate);
+			new WirelessStream<GestureData>(this, 8047, new GestureDataDecompressor().Decompress, (data, timestamp) => SignalOnUpdate(data));
 		}
 
 		public override void SetControlStatus(bool status) { }
@@ -170,17 +158,9 @@ namespace nuitrack
 
 	class WirelessHandTracker : HandTracker
 	{
-		HandDataDecompressor decompressor = new HandDataDecompressor();
-
 		public WirelessHandTracker()
 		{
-			new WirelessStream<HandTrackerData>(this, 8049, bytes =>
-			{
-				HandTrackerData data;
-				UInt64 timestamp;
-				decompressor.Decompress(ref bytes, out data, out timestamp);
-				return data;
-			}, SignalOnUpdate);
+			new WirelessStream<HandTrackerData>(this, 8049, new HandDataDecompressor().Decompress, (data, timestamp) => SignalOnUpdate(data));
 		}
 
 		public override float GetProcessingTime() { return 0; }
