@@ -35,7 +35,7 @@ namespace WirelessSensor
 	public class SceneUser
 	{
 		public User User;
-		/// Up to 19 joints; the wire carries 19 a skeleton, the rest are sent empty.
+		/// Up to 19 joints; the wire carries 19 a skeleton, the rest are sent as joints of type None.
 		public Joint[] Joints;
 		public HandContent? LeftHand, RightHand;
 		public nuitrack.issues.FrameBorderIssue FrameBorder;
@@ -113,13 +113,15 @@ namespace WirelessSensor
 		{
 			return frame(timestamp, w =>
 			{
+				Joint none = new Joint();
+				none.Orient.Matrix = new float[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
 				w.Write((byte)scene.Users.Length);
 				foreach (SceneUser user in scene.Users)
 				{
 					w.Write((byte)user.User.ID);
 					for (int i = 0; i < JOINTS_ON_WIRE; i++)
 					{
-						PackedJoint j = i < user.Joints.Length ? new PackedJoint(ref user.Joints[i]) : new PackedJoint();
+						PackedJoint j = new PackedJoint(ref i < user.Joints.Length ? ref user.Joints[i] : ref none);
 						w.Write(j.rx); w.Write(j.ry); w.Write(j.rz);
 						w.Write(j.px); w.Write(j.py);
 						w.Write(j.confidence); w.Write(j.jt);
