@@ -32,7 +32,10 @@ namespace nuitrack
 		internal IntPtr modulePtr = IntPtr.Zero;
 		internal PerfCounter perf = new PerfCounter();
 
-		internal virtual void Destroy() { }
+		internal volatile bool destroyed = false;
+
+		/// Nuitrack.Release destroys each module it created.
+		internal virtual void Destroy() { destroyed = true; }
 		/// @endcond
 
 		/// Frames received per second (wireless back end).

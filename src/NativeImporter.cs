@@ -76,6 +76,7 @@ namespace nuitrack
 		public static extern Vector3 nuitrack_ConvertRealToProjCoordsVector3(IntPtr modulePtr, Vector3 src);
 
 		[DllImport(NuitrackLibrary, CallingConvention = CallingConvention.Cdecl )]
+		[return: MarshalAs(UnmanagedType.I1)]
 		public static extern bool nuitrack_IsDepthSensorMirror(IntPtr modulePtr);
 
 		[DllImport(NuitrackLibrary, CallingConvention = CallingConvention.Cdecl )]
@@ -174,12 +175,14 @@ namespace nuitrack
 		public static extern void nuitrack_DestroySkeletonTracker( IntPtr modulePtr);
 
 		[DllImport(NuitrackLibrary, CallingConvention = CallingConvention.Cdecl )]
+		[return: MarshalAs(UnmanagedType.I1)]
 		public static extern bool nuitrack_IsAutoTracking(IntPtr modulePtr);
 
 		[DllImport(NuitrackLibrary, CallingConvention = CallingConvention.Cdecl )]
 		public static extern void nuitrack_SetAutoTracking(IntPtr modulePtr, bool tracking);
 
 		[DllImport(NuitrackLibrary, CallingConvention = CallingConvention.Cdecl )]
+		[return: MarshalAs(UnmanagedType.I1)]
 		public static extern bool nuitrack_IsTracking(IntPtr modulePtr, int userID);
 
 		[DllImport(NuitrackLibrary, CallingConvention = CallingConvention.Cdecl )]

@@ -38,12 +38,23 @@ namespace nuitrack
 	/// @cond NODOC
 	abstract class NuitrackImpl
 	{
+		List<Module> modules = new List<Module>();
+
 		public abstract void Init();
 		public abstract void Run();
 		public abstract void Update();
 		public abstract void Update(Module module);
 		public abstract void WaitUpdate(Module module);
-		public abstract void Release();
+
+		public virtual void Release()
+		{
+			foreach (Module module in modules)
+			{
+				module.Destroy();
+			}
+			modules.Clear();
+		}
+
 		public abstract void SetConfigValue(string key, string value);
 		public abstract string GetConfigValue(string key);
 
@@ -53,12 +64,16 @@ namespace nuitrack
 		public abstract GestureRecognizer CreateGestureRecognizer();
 		public abstract HandTracker CreateHandTracker();
 		public abstract IssueTracker CreateIssueTracker();
+
+		protected T add<T>(T module) where T : Module
+		{
+			modules.Add(module);
+			return module;
+		}
 	}
 
 	class NativeNuitrack : NuitrackImpl
 	{
-		List<Module> modules = new List<Module>();
-
 		public override void Init() { throwException(nuitrack_Initialize()); }
 		public override void Run() { throwException(nuitrack_Run()); }
 		public override void Update() { throwException(nuitrack_Update()); }
@@ -67,11 +82,7 @@ namespace nuitrack
 
 		public override void Release()
 		{
-			foreach (Module module in modules)
-			{
-				module.Destroy();
-			}
-			modules.Clear();
+			base.Release();
 			throwException(nuitrack_Release());
 		}
 
@@ -82,12 +93,6 @@ namespace nuitrack
 			StringBuilder buffer = new StringBuilder(1024);
 			throwException(nuitrack_GetConfigValue(key, buffer, buffer.Capacity));
 			return buffer.ToString();
-		}
-
-		T add<T>(T module) where T : Module
-		{
-			modules.Add(module);
-			return module;
 		}
 
 		public override DepthSensor CreateDepthSensor() { return add(new NativeDepthSensor()); }

@@ -35,7 +35,7 @@ namespace nuitrack
 
 		public void updateThread()
 		{
-			while (true)
+			while (!destroyed)
 			{
 				byte[] empty = new byte[1];
 				client.Send(empty);
@@ -44,7 +44,13 @@ namespace nuitrack
 				int receivedBytes = 0;
 				while (receivedBytes < 4)
 				{
-					receivedBytes += client.Receive(lengthBytes, receivedBytes, 4 - receivedBytes, SocketFlags.None);
+					int received = client.Receive(lengthBytes, receivedBytes, 4 - receivedBytes, SocketFlags.None);
+					if (received == 0)
+					{
+						client.Close();
+						return;
+					}
+					receivedBytes += received;
 				}
 				MemoryStream memoryStream = new MemoryStream(lengthBytes);
 				BinaryReader reader = new BinaryReader(memoryStream);
@@ -58,7 +64,13 @@ namespace nuitrack
 				receivedBytes = 0;
 				while (receivedBytes < length)
 				{
-					receivedBytes += client.Receive(data, receivedBytes, length - receivedBytes, SocketFlags.None);
+					int received = client.Receive(data, receivedBytes, length - receivedBytes, SocketFlags.None);
+					if (received == 0)
+					{
+						client.Close();
+						return;
+					}
+					receivedBytes += received;
 				}
 
 				WirelessIssuesData issueData = null;
@@ -68,14 +80,15 @@ namespace nuitrack
 				issueBuffer = issueData;
 				perfInfo = perf.Tick();
 			}
+			client.Close();
 		}
 
 		public void nuitrackUpdate(UInt64 timestamp)
 		{
-			if (issueBuffer != null)
+			nuitrack.issues.IssuesData buffer = Interlocked.Exchange(ref issueBuffer, null);
+			if (buffer != null)
 			{
-				issuesData = issueBuffer;
-				issueBuffer = null;
+				issuesData = buffer;
 				SignalOnUpdate(issuesData);
 			}
 			

@@ -21,23 +21,28 @@ namespace nuitrack
 		public override void Update() { onUpdate?.Invoke((UInt64)(DateTime.UtcNow.Ticks / 10)); }
 		public override void Update(Module module) { Update(); }
 		public override void WaitUpdate(Module module) { Update(); }
-		public override void Release() { }
+		public override void Release()
+		{
+			base.Release();
+			onUpdate = null;
+		}
 		// The wire carries no configuration.
 		public override void SetConfigValue(string key, string value) { }
 		public override string GetConfigValue(string key) { return ""; }
 
-		public override DepthSensor CreateDepthSensor() { return new WirelessDepthSensor(); }
-		public override UserTracker CreateUserTracker() { return new WirelessUserTracker(); }
-		public override SkeletonTracker CreateSkeletonTracker() { return new WirelessSkeletonTracker(); }
-		public override GestureRecognizer CreateGestureRecognizer() { return new WirelessGestureRecognizer(); }
-		public override HandTracker CreateHandTracker() { return new WirelessHandTracker(); }
-		public override IssueTracker CreateIssueTracker() { return new WirelessIssueTracker(); }
+		public override DepthSensor CreateDepthSensor() { return add(new WirelessDepthSensor()); }
+		public override UserTracker CreateUserTracker() { return add(new WirelessUserTracker()); }
+		public override SkeletonTracker CreateSkeletonTracker() { return add(new WirelessSkeletonTracker()); }
+		public override GestureRecognizer CreateGestureRecognizer() { return add(new WirelessGestureRecognizer()); }
+		public override HandTracker CreateHandTracker() { return add(new WirelessHandTracker()); }
+		public override IssueTracker CreateIssueTracker() { return add(new WirelessIssueTracker()); }
 	}
 
 	delegate void Decompress<T>(ref byte[] bytes, out T data, out UInt64 timeStamp);
 
 	/// Receives the length-prefixed frames of one port on a background thread, reconnecting when
-	/// the stream breaks, and hands the newest decompressed frame and its timestamp to its module on Update.
+	/// the stream breaks, until its module is destroyed, and hands the newest decompressed frame
+	/// and its timestamp to its module on Update.
 	class WirelessStream<T> where T : class
 	{
 		Tuple<T, UInt64> buffer;
@@ -59,7 +64,7 @@ namespace nuitrack
 
 		void receive(Module module, int port, Decompress<T> decompress)
 		{
-			while (true)
+			while (!module.destroyed)
 			{
 				try
 				{
@@ -67,7 +72,7 @@ namespace nuitrack
 					{
 						client.ReceiveTimeout = 500;
 						client.Connect(new IPEndPoint(IPAddress.Parse(WirelessDepthSensor.getRemote()), port));
-						while (true)
+						while (!module.destroyed)
 						{
 							int length = BitConverter.ToInt32(read(client, 4), 0);
 							if (length < 0)

@@ -66,7 +66,7 @@ namespace nuitrack
 
 		public void updateThread()
 		{
-			while(true)
+			while(!destroyed)
 			try
 			{
 				IPAddress ipAddress = IPAddress.Parse(WirelessDepthSensor.getRemote());
@@ -75,7 +75,7 @@ namespace nuitrack
 				client.SendTimeout=500;
 				client.ReceiveTimeout=500;
 				client.Connect(remoteEP);
-				while(true)
+				while(!destroyed)
 				{
 
 					byte[] size4=new byte[4];
@@ -117,14 +117,15 @@ namespace nuitrack
 				if(client!=null)client.Close();
 				System.Threading.Thread.Sleep(1000);
 			}
+			if(client!=null)client.Close();
 			
 		}
 		public void nuitrackUpdate(UInt64 timestamp)
 		{
-			if(skeletonBuffer!=null)
+			SkeletonData buffer=Interlocked.Exchange(ref skeletonBuffer,null);
+			if(buffer!=null)
 			{
-				 skeletonData=skeletonBuffer;
-				skeletonBuffer=null;
+				 skeletonData=buffer;
 				
 				SignalOnUpdate(skeletonData);
 			}

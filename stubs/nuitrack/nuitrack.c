@@ -296,7 +296,7 @@ Vector3 nuitrack_ConvertProjToRealCoordsXYZ(void *m, int x, int y, unsigned shor
 Vector3 nuitrack_ConvertProjToRealCoordsVector3(void *m, Vector3 p) { return to_real(p.x, p.y, p.z); }
 Vector3 nuitrack_ConvertRealToProjCoordsXYZ(void *m, float x, float y, float z) { Vector3 r = { x, y, z }; return to_proj(r); }
 Vector3 nuitrack_ConvertRealToProjCoordsVector3(void *m, Vector3 r) { return to_proj(r); }
-int nuitrack_IsDepthSensorMirror(void *m) { return ((Module *)m)->mirror; }
+unsigned char nuitrack_IsDepthSensorMirror(void *m) { return ((Module *)m)->mirror; }
 void nuitrack_SetDepthSensorMirror(void *m, int mirror) { ((Module *)m)->mirror = mirror; }
 void nuitrack_OnDepthSensorUpdate(void *m, DataCallback cb) { ((Module *)m)->update = cb; }
 
@@ -341,10 +341,10 @@ void nuitrack_GetUserFrameFloorNormal(Frame *f, Vector3 *out) { Vector3 v = { 0,
 
 int nuitrack_CreateSkeletonTracker(void **ptr) { return create(SKELETON, ptr); }
 void nuitrack_DestroySkeletonTracker(void *m) { destroy(m); }
-int nuitrack_IsAutoTracking(void *m) { return ((Module *)m)->auto_tracking; }
+unsigned char nuitrack_IsAutoTracking(void *m) { return ((Module *)m)->auto_tracking; }
 void nuitrack_SetAutoTracking(void *m, int on) { ((Module *)m)->auto_tracking = on; }
 
-int nuitrack_IsTracking(void *m, int id) { return id >= 1 && id <= MAX_USERS && ((Module *)m)->tracked[id]; }
+unsigned char nuitrack_IsTracking(void *m, int id) { return id >= 1 && id <= MAX_USERS && ((Module *)m)->tracked[id]; }
 
 void nuitrack_StartTracking(void *m, int id)
 {
