@@ -274,21 +274,21 @@ namespace nuitrack
 			orient.Matrix[4] = (float)((-xx + yy - zz + ww) * s);
 			orient.Matrix[8] = (float)((-xx - yy + zz + ww) * s);
 
-			float zw = qX * qY;
-			float yx = qZ * qW;
+			float xy = qX * qY;
+			float zw = qZ * qW;
 
-			orient.Matrix[3] = (float)(2 * (zw + yx) * s);
-			orient.Matrix[1] = (float)(2 * (zw - yx) * s);
+			orient.Matrix[3] = (float)(2 * (xy + zw) * s);
+			orient.Matrix[1] = (float)(2 * (xy - zw) * s);
 
-			float yw = qX * qZ;
-			float zx = qY * qW;
-			orient.Matrix[6] = (float)(2 * (yw - zx) * s);
-			orient.Matrix[2] = (float)(2 * (yw + zx) * s);
+			float xz = qX * qZ;
+			float yw = qY * qW;
+			orient.Matrix[6] = (float)(2 * (xz - yw) * s);
+			orient.Matrix[2] = (float)(2 * (xz + yw) * s);
 
-			float xw = qY * qZ;
-			float zy = qX * qW;
-			orient.Matrix[7] = (float)(2 * (xw + zy) * s);
-			orient.Matrix[5] = (float)(2 * (xw - zy) * s);
+			float yz = qY * qZ;
+			float xw = qX * qW;
+			orient.Matrix[7] = (float)(2 * (yz + xw) * s);
+			orient.Matrix[5] = (float)(2 * (yz - xw) * s);
 		}
 	}
 
