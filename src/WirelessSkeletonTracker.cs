@@ -17,10 +17,10 @@ namespace nuitrack
 		{
 			((WirelessNuitrack)Nuitrack.impl).onUpdate+=nuitrackUpdate;
 			
-			Thread t=new Thread(updateThread);
-			t.IsBackground=true;
+			Thread thread=new Thread(updateThread);
+			thread.IsBackground=true;
 
-			t.Start();
+			thread.Start();
 		}
 
 		~WirelessSkeletonTracker()
@@ -78,36 +78,36 @@ namespace nuitrack
 				while(!destroyed)
 				{
 
-					byte[] size4=new byte[4];
-					int nm=0;
-					while(nm<4)
+					byte[] lengthBytes=new byte[4];
+					int receivedBytes=0;
+					while(receivedBytes<4)
 					{
-						int received=client.Receive(size4,nm,4-nm,SocketFlags.None);
+						int received=client.Receive(lengthBytes,receivedBytes,4-receivedBytes,SocketFlags.None);
 						if(received==0)throw new SocketException();
-						nm+=received;
+						receivedBytes+=received;
 					}
-					MemoryStream sa=new MemoryStream(size4);
-					BinaryReader re=new BinaryReader(sa);
+					MemoryStream memoryStream=new MemoryStream(lengthBytes);
+					BinaryReader reader=new BinaryReader(memoryStream);
 					
-					Int32 numOfBytesSkeleton=re.ReadInt32();
+					Int32 numOfBytesSkeleton=reader.ReadInt32();
 					if(numOfBytesSkeleton<0)throw new SocketException();
 
 					MemoryStream skeletonStream=new MemoryStream();
 					byte[] chunk=new byte[Math.Min(numOfBytesSkeleton,65536)];
-					nm=0;
-					while(nm<numOfBytesSkeleton)
+					receivedBytes=0;
+					while(receivedBytes<numOfBytesSkeleton)
 					{
-						int received=client.Receive(chunk,0,Math.Min(chunk.Length,numOfBytesSkeleton-nm),SocketFlags.None);
+						int received=client.Receive(chunk,0,Math.Min(chunk.Length,numOfBytesSkeleton-receivedBytes),SocketFlags.None);
 						if(received==0)throw new SocketException();
 						skeletonStream.Write(chunk,0,received);
-						nm+=received;
+						receivedBytes+=received;
 					}
 					byte[] dataCompressedSkeleton=skeletonStream.ToArray();
-					SkeletonData sda=new SkeletonData();
-					UInt64 x=0;
-					decompressor.Decompress(ref dataCompressedSkeleton,out sda,out x);
+					SkeletonData data;
+					UInt64 timestamp;
+					decompressor.Decompress(ref dataCompressedSkeleton,out data,out timestamp);
 
-					skeletonBuffer=sda;
+					skeletonBuffer=data;
 					perfInfo=perf.Tick();
 				}
 				
