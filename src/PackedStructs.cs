@@ -151,19 +151,19 @@ namespace nuitrack
 			ValHands result = new ValHands();
 
 			//Masking first byte of val_hands
-			byte val_left = ReadByte();
+			byte val_hands = ReadByte();
 
 			//left hand
-			result.left = (byte)(val_left & 0x03);
+			result.left = (byte)(val_hands & 0x03);
 			//left hand pointer
-			result.leftPointer = (byte)(val_left & 0x0C);
+			result.leftPointer = (byte)(val_hands & 0x0C);
 			result.leftPointer = (byte)(result.leftPointer >> 2);
 
 			//right hand
-			result.right = (byte)(val_left & 0x30);
+			result.right = (byte)(val_hands & 0x30);
 			result.right = (byte)(result.right >> 4);
 			//right hand pointer
-			result.rightPointer = (byte)(val_left & 0xC0);
+			result.rightPointer = (byte)(val_hands & 0xC0);
 			result.rightPointer = (byte)(result.rightPointer >> 6);
 
 			return (result);
