@@ -48,8 +48,7 @@ namespace nuitrack
 					for (int iterator = 0; iterator < globalIssueCount; iterator++)
 					{
 						// Read issue id
-						int global_issueId = reader.ReadByte();
-						IssueId issue_id = (IssueId)global_issueId;
+						IssueId issue_id = (IssueId)reader.ReadByte();
 
 						if (issue_id == IssueId.FRAME_BORDER_ISSUE)
 						{
@@ -75,8 +74,7 @@ namespace nuitrack
 						int user_id = reader.ReadByte();
 
 						//Read issue id
-						int user_issueId = reader.ReadByte();
-						IssueId issue_id = (IssueId)user_issueId;
+						IssueId issue_id = (IssueId)reader.ReadByte();
 
 						// Read IssueType
 						if (issue_id == IssueId.FRAME_BORDER_ISSUE)

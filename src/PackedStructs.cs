@@ -225,9 +225,9 @@ namespace nuitrack
 
 		public Quaternion(ref Orientation orient)
 		{
-			float qX = (float)(Math.Sqrt((double)Math.Max(0, 1 + orient.Matrix[0] - orient.Matrix[4] - orient.Matrix[8])) * 0.5);
-			float qY = (float)(Math.Sqrt((double)Math.Max(0, 1 - orient.Matrix[0] + orient.Matrix[4] - orient.Matrix[8])) * 0.5);
-			float qZ = (float)(Math.Sqrt((double)Math.Max(0, 1 - orient.Matrix[0] - orient.Matrix[4] + orient.Matrix[8])) * 0.5);
+			float qX = (float)(Math.Sqrt(Math.Max(0, 1 + orient.Matrix[0] - orient.Matrix[4] - orient.Matrix[8])) * 0.5);
+			float qY = (float)(Math.Sqrt(Math.Max(0, 1 - orient.Matrix[0] + orient.Matrix[4] - orient.Matrix[8])) * 0.5);
+			float qZ = (float)(Math.Sqrt(Math.Max(0, 1 - orient.Matrix[0] - orient.Matrix[4] + orient.Matrix[8])) * 0.5);
 			// Correct sign of Quaternion - components from rotation matrix
 			if (orient.Matrix[7] < orient.Matrix[5])
 			{
@@ -245,7 +245,7 @@ namespace nuitrack
 			qx = (SByte)(qX * 127);
 			qy = (SByte)(qY * 127);
 			qz = (SByte)(qZ * 127);
-			qw = (SByte)(Math.Sqrt((double)Math.Max(0, 1 + orient.Matrix[0] + orient.Matrix[4] + orient.Matrix[8])) * 0.5 * 127);
+			qw = (SByte)(Math.Sqrt(Math.Max(0, 1 + orient.Matrix[0] + orient.Matrix[4] + orient.Matrix[8])) * 0.5 * 127);
 
 		}
 
@@ -424,7 +424,7 @@ namespace nuitrack
 			user = new User();
 			user.ID = uid;
 			user.Real = new Vector3(rx, ry, rz);
-			user.Proj = new Vector3((float)px / 255.0f, (float)py / 255.0f, rz);
+			user.Proj = new Vector3(px / 255.0f, py / 255.0f, rz);
 			user.Box = new BoundingBox(top/255.0f, bottom/255.0f, left/255.0f, right/255.0f);
 			user.Occlusion = occ / 255.0f;
 		}
@@ -461,7 +461,7 @@ namespace nuitrack
 			hand = new HandContent();
 
 			hand.Click = Convert.ToBoolean(click);
-			hand.Pressure = (UInt32)press;
+			hand.Pressure = press;
 			hand.X = x / 65535.0f;
 			hand.Y = y / 65535.0f;
 		}

@@ -72,8 +72,8 @@ namespace nuitrack
 				byte[] label_map = reader.ReadPackedLabelMap(rows, cols);
 
 				//Write rows and cols dimensions
-				data.Rows = (int)rows;
-				data.Cols = (int)cols;
+				data.Rows = rows;
+				data.Cols = cols;
 
 				//Write label_map e.g dense frame after frame decompression 
 				data.Data = label_map;
